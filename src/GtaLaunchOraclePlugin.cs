@@ -248,11 +248,11 @@ namespace GtaLaunchOracle
                 clearGlass.name = "Single transparent crystal surface";
                 clearGlass.layer = root.layer;
                 clearGlass.transform.SetParent(origin.transform, false);
-                clearGlass.transform.localScale = Vector3.one * 1f;
-                Collider colliderToRemove = clearGlass.GetComponent<Collider>();
+                clearGlass.transform.localScale = Vector3.one;
+                Collider sphereCollider = clearGlass.GetComponent<Collider>();
                 // Only the root BoxCollider stays active; the sphere's own collider is switched
                 // off.
-                if (colliderToRemove != null) colliderToRemove.enabled = false;
+                if (sphereCollider != null) sphereCollider.enabled = false;
                 clearGlass.GetComponent<MeshRenderer>().sharedMaterial = glassMaterial;
             }
             GameObject sceneParent = new GameObject("GTA interior parallax scene");
