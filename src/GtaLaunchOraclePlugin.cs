@@ -384,10 +384,10 @@ namespace GtaLaunchOracle
             float span = endDegrees - startDegrees;
             // Arc resolution scales with span, for example 360 degrees gives 128 segments, 99
             // degrees gives 36 and 59 degrees gives 21, never fewer than 8.
-            int ringSegments = Mathf.Max(8, Mathf.CeilToInt(128f * span / 360f)), tubeSegments = 9;
-            // The tube has 8 sides and 9 rings of vertices; the ninth repeats the first so the
-            // seam closes.
-            Vector3[] vertices = new Vector3[(ringSegments + 1) * tubeSegments];
+            int ringSegments = Mathf.Max(8, Mathf.CeilToInt(128f * span / 360f)), crossSectionVertices = 9;
+            // The tube has 8 sides, so each cross-section has 9 vertices; the ninth repeats the
+            // first so the seam closes.
+            Vector3[] vertices = new Vector3[(ringSegments + 1) * crossSectionVertices];
             Vector2[] uv = new Vector2[vertices.Length];
             int[] triangles = new int[ringSegments * 8 * 6];
             for (int r = 0; r <= ringSegments; r++)
@@ -397,7 +397,7 @@ namespace GtaLaunchOracle
                 {
                     float tubeAngle = Mathf.PI * 2f * t / 8;
                     float x = radius + tube * Mathf.Cos(tubeAngle);
-                    int index = r * tubeSegments + t;
+                    int index = r * crossSectionVertices + t;
                     // x is the distance from the ring axis, so each tube cross-section is a circle
                     // of radius tube around the arc's centre line.
                     vertices[index] = new Vector3(x * Mathf.Cos(centreAngle), x * Mathf.Sin(centreAngle), tube * Mathf.Sin(tubeAngle));
@@ -407,7 +407,7 @@ namespace GtaLaunchOracle
             int q = 0;
             for (int r = 0; r < ringSegments; r++) for (int t = 0; t < 8; t++)
             {
-                int a = r * tubeSegments + t, b = a + tubeSegments;
+                int a = r * crossSectionVertices + t, b = a + crossSectionVertices;
                 triangles[q++] = a; triangles[q++] = b; triangles[q++] = a + 1;
                 triangles[q++] = a + 1; triangles[q++] = b; triangles[q++] = b + 1;
             }
