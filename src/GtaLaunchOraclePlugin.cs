@@ -160,8 +160,7 @@ namespace GtaLaunchOracle
             // Shader.Find can miss shaders that the build does not include by name, so this pass
             // reuses a shader from any material already loaded. In this pass the order of the name
             // list no longer decides which shader is chosen.
-            var materials = Resources.FindObjectsOfTypeAll<Material>();
-            foreach (var material in materials)
+            foreach (var material in Resources.FindObjectsOfTypeAll<Material>())
             {
                 if (material == null || material.shader == null || !material.shader.isSupported) continue;
                 foreach (var name in names)
@@ -479,8 +478,7 @@ namespace GtaLaunchOracle
             renderer.renderMode = ParticleSystemRenderMode.Billboard;
             // This caps each billboard at 7% of the viewport size, however close the camera gets.
             renderer.maxParticleSize = 0.07f;
-            Material material = AlphaMaterial("Soft edge blue smoke particle", shader, _smoke, Color.white, 3150);
-            renderer.sharedMaterial = material;
+            renderer.sharedMaterial = AlphaMaterial("Soft edge blue smoke particle", shader, _smoke, Color.white, 3150);
             smokeGO.AddComponent<OracleSmokeStarter>();
         }
 
