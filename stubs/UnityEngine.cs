@@ -265,8 +265,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { name = texture.name };
     }
 
     public sealed class Shader : Object
@@ -278,19 +277,19 @@ namespace UnityEngine
     public sealed class Material : Object
     {
         internal static readonly List<Material> Made = new List<Material>();
-        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public Shader shader;
         public int renderQueue;
 
         public Material(Shader shader) { this.shader = shader; Made.Add(this); }
         public bool HasProperty(string property) => true;
-        public void SetTexture(string property, Texture value) => _values[property] = value;
-        public void SetColor(string property, Color value) => _values[property] = value;
-        public void SetFloat(string property, float value) => _values[property] = value;
-        public void SetInt(string property, int value) => _values[property] = value;
-        public void SetOverrideTag(string tag, string value) => _values[tag] = value;
-        public void EnableKeyword(string keyword) => _values[keyword] = true;
-        public void DisableKeyword(string keyword) => _values[keyword] = false;
+        // Nothing is rendered, so the shader's properties and keywords are not kept.
+        public void SetTexture(string property, Texture value) { }
+        public void SetColor(string property, Color value) { }
+        public void SetFloat(string property, float value) { }
+        public void SetInt(string property, int value) { }
+        public void SetOverrideTag(string tag, string value) { }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
     }
 
     public static class Resources
